@@ -13,6 +13,7 @@ namespace IXVEVO.ServiceMarshaller.CSI.Tests
     public class ServiceTests : IDisposable
     {
         private readonly string m_root = Path.Combine(Path.GetTempPath(), "ServiceMarshallerTests-" + Guid.NewGuid().ToString("N"));
+        private readonly string m_store;
         private readonly string m_inf;
         private readonly Logger m_logger = new Logger();
 
@@ -21,7 +22,8 @@ namespace IXVEVO.ServiceMarshaller.CSI.Tests
             m_inf = Path.Combine(m_root, "source", "test.inf");
             Directory.CreateDirectory(Path.GetDirectoryName(m_inf));
             File.WriteAllText(m_inf, "[Version]\nSignature=\"$WINDOWS NT$\"\n");
-            UseStore(Path.Combine(m_root, "store"));
+            m_store = Path.Combine(m_root, "store");
+            UseStore(m_store);
         }
 
         public void Dispose()
@@ -46,7 +48,7 @@ namespace IXVEVO.ServiceMarshaller.CSI.Tests
             return new DIFxServiceMarshaller(new DifxAPIMarshaller64(m_logger), m_logger);
         }
 
-        private string Stored(string store)
+        private static string Stored(string store)
         {
             return Path.Combine(store, "test.inf");
         }
@@ -97,6 +99,8 @@ namespace IXVEVO.ServiceMarshaller.CSI.Tests
                 ret = -1;
                 run = new Thread(() => ret = entry.Start(eventName));
                 run.Start();
+                // Still serving; Mono's pipe listener can hang when its host closes the moment it opens.
+                Assert.False(run.Join(1000));
                 service.ShutdownService();
                 Assert.False(service.KeepRunning());
                 Assert.True(run.Join(7000));
@@ -108,7 +112,7 @@ namespace IXVEVO.ServiceMarshaller.CSI.Tests
         public void PreInstallGetPathAndUninstallRoundTrip()
         {
             DIFxServiceMarshaller service = Service64();
-            string stored = Stored(Path.Combine(m_root, "store"));
+            string stored = Stored(m_store);
 
             Assert.Equal(0, service.DIFxServiceDriverPackagePreInstall(m_inf));
             Assert.Equal(File.ReadAllText(m_inf), File.ReadAllText(stored));
@@ -149,7 +153,7 @@ namespace IXVEVO.ServiceMarshaller.CSI.Tests
             DIFxServiceMarshaller service = new DIFxServiceMarshaller(new DifxAPIMarshaller32(m_logger), m_logger);
 
             Assert.Equal(0, service.DIFxServiceDriverPackagePreInstall(m_inf));
-            Assert.True(File.Exists(Stored(Path.Combine(m_root, "store"))));
+            Assert.True(File.Exists(Stored(m_store)));
         }
 
         private class FailingDifx : IDifxAPI
