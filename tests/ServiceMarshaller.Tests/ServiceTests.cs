@@ -28,7 +28,7 @@ namespace IXVEVO.ServiceMarshaller.CSI.Tests
 
         public void Dispose()
         {
-            Environment.SetEnvironmentVariable("DIFX_DRIVER_STORE", null);
+            UseStore(null);
             Directory.Delete(m_root, true);
         }
 
@@ -138,13 +138,15 @@ namespace IXVEVO.ServiceMarshaller.CSI.Tests
             UseStore(store);
             DIFxServiceMarshaller service = Service64();
 
+            string stored = Stored(store);
+
             Assert.Equal(0, service.DIFxServiceDriverPackagePreInstall(m_inf));
             string path = service.DIFxServiceDriverPackageGetPath(m_inf);
-            Assert.Contains("returned insufficient buffer: " + (Stored(store).Length + 1), m_logger.GetLogs());
+            Assert.Contains("returned insufficient buffer: " + (stored.Length + 1), m_logger.GetLogs());
             // Mono 6.8 copies a returned string into the StringBuilder's last chunk only, and the
             // retry's builder has two: its first 512 chars come back as NULs there.
-            Assert.Equal(Stored(store).Length, path.Length);
-            Assert.EndsWith(Stored(store).Substring(512), path);
+            Assert.Equal(stored.Length, path.Length);
+            Assert.EndsWith(stored.Substring(512), path);
         }
 
         [Fact]
