@@ -1,6 +1,6 @@
 /* Stand-in for Windows' kernel32.dll: only GetNativeSystemInfo, which
- * Kernel32Marshaller calls. It fills SYSTEM_INFO as Kernel32Marshaller
- * declares it (40 bytes), with the processor architecture read from uname.
+ * Kernel32Marshaller calls. It fills SYSTEM_INFO as Windows lays it out
+ * (pointer-sized address fields), with the processor architecture from uname.
  * Mono maps kernel32.dll to its own runtime, so stubs/run preloads this. */
 #include <stdint.h>
 #include <string.h>
@@ -11,14 +11,14 @@ typedef struct {
     uint16_t wProcessorArchitecture;
     int16_t wReserved;
     int32_t dwPageSize;
-    int32_t lpMinimumApplicationAddress;
-    int32_t lpMaximumApplicationAddress;
-    int32_t dwActiveProcessorMask;
+    void *lpMinimumApplicationAddress;
+    void *lpMaximumApplicationAddress;
+    uintptr_t dwActiveProcessorMask;
     int32_t dwNumberOfProcessors;
     int32_t dwProcessorType;
     int32_t dwAllocationGranularity;
-    int32_t dwProcessorLevel;
-    int32_t dwProcessorRevision;
+    uint16_t wProcessorLevel;
+    uint16_t wProcessorRevision;
 } SYSTEM_INFO;
 
 void GetNativeSystemInfo(SYSTEM_INFO *info)

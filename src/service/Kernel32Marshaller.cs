@@ -1,3 +1,4 @@
+using System;
 using System.Runtime.InteropServices;
 
 namespace IXVEVO.ServiceMarshaller.CSI
@@ -24,9 +25,9 @@ namespace IXVEVO.ServiceMarshaller.CSI
         {
             public InternalSYSTEM_INFO ProcessorInformation;
             public int dwPageSize;
-            public int lpMinimumApplicationAddress;
-            public int lpMaximumApplicationAddress;
-            public int dwActiveProcessorMask;
+            public IntPtr lpMinimumApplicationAddress;
+            public IntPtr lpMaximumApplicationAddress;
+            public IntPtr dwActiveProcessorMask;
             public int dwNumberOfProcessors;
             public int dwProcessorType;
             public int dwAllocationGranularity;
