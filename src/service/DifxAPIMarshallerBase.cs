@@ -107,7 +107,7 @@ namespace IXVEVO.ServiceMarshaller.CSI
                 case 122:
                     m_logger.LogError("DIFxAPI.DriverPackageGetPath returned insufficient buffer a second time: " + destBufferMaxSize);
                     break;
-                case (int)ERROR_SUCCESS:
+                case ERROR_SUCCESS:
                     m_logger.LogInfo("DIFxAPI.DriverPackageGetPath returning " + destInfFilePath);
                     break;
                 default:
